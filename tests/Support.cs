@@ -19,17 +19,27 @@ namespace CopyTradingNT.Tests
     {
         private static int counter;
         protected readonly string dataDir;
+        protected readonly List<string> log = new List<string>();
 
         protected EngineTest()
         {
             dataDir = Path.Combine(Path.GetTempPath(), "copytrading-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataDir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataDir);
+            CopyLog.LineLogged += OnLine;
+        }
+
+        private void OnLine(string line, string level) { lock (log) log.Add(line); }
+
+        protected bool Logged(string part)
+        {
+            lock (log) return log.Any(l => l.Contains(part));
         }
 
         public virtual void Dispose()
         {
             CopyEngine.Shutdown();
+            CopyLog.LineLogged -= OnLine;
             try { Directory.Delete(dataDir, true); } catch { }
         }
 
@@ -49,6 +59,22 @@ namespace CopyTradingNT.Tests
         protected static IDictionary<string, object> Page(string json)
         {
             return (IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json.Replace('\'', '"'));
+        }
+
+        // One target of the page's local config: its account and any further 'key':value pairs.
+        protected static string Target(Account a, string more = "")
+        {
+            return "{'accountId':'" + a.Name + "'" + more + "}";
+        }
+
+        protected static void StartLocal(Account source, string options, params string[] targets)
+        {
+            CopyEngine.StartLocal(Page("{'leaderAccountId':'" + source.Name + "'" + options + ",'targets':[" + string.Join(",", targets) + "]}"));
+        }
+
+        protected static IDictionary<string, object> PausedTargets()
+        {
+            return (IDictionary<string, object>)CopyEngine.LocalStatus()["paused"];
         }
 
         protected static void Market(Account a, OrderAction action, int qty, Instrument i)
