@@ -41,6 +41,7 @@ namespace CopyHubStandIn
 
     internal sealed class Group
     {
+        public string Id;
         public string Key;
         public Peer Leader;
         public readonly List<Peer> Followers = new List<Peer>();
@@ -62,7 +63,7 @@ namespace CopyHubStandIn
                 else if (args[i] == "--group")
                 {
                     string[] gk = args[i + 1].Split('=', 2);
-                    groups[gk[0]] = new Group { Key = gk.Length > 1 ? gk[1] : "" };
+                    groups[gk[0]] = new Group { Id = gk[0], Key = gk.Length > 1 ? gk[1] : "" };
                 }
             }
             if (port <= 0) { Console.Error.WriteLine("usage: Hub --port N --group GROUP=KEY [--group ...]"); return 2; }
@@ -98,6 +99,7 @@ namespace CopyHubStandIn
                 var peer = new Peer((await ctx.AcceptWebSocketAsync(null)).WebSocket);
                 Group g;
                 lock (groups) groups.TryGetValue(groupId, out g);
+                Console.WriteLine(role + " " + groupId + (g == null ? ": no such group" : ": connected"));
                 if (g == null) { await Reject(peer, "no-group", "grupul " + groupId + " nu exista"); return; }
                 if (role == "leader") await RunLeader(g, peer, key);
                 else await RunFollower(g, peer);
@@ -113,7 +115,7 @@ namespace CopyHubStandIn
 
         private static async Task RunLeader(Group g, Peer peer, string key)
         {
-            if (key != g.Key) { await Reject(peer, "bad-key", "cheie de publicare gresita"); return; }
+            if (key != g.Key) { Console.WriteLine("leader " + g.Id + ": bad key"); await Reject(peer, "bad-key", "cheie de publicare gresita"); return; }
             Peer old;
             int followers;
             List<Peer> toTell;
@@ -125,6 +127,7 @@ namespace CopyHubStandIn
             await Receive(peer, async m =>
             {
                 string t = (string)m["t"];
+                Console.WriteLine("leader " + g.Id + " sent " + m.ToJsonString());
                 if (t == "state")
                 {
                     lock (g) { g.LastPositions = m["positions"]?.DeepClone(); g.LastTs = m["ts"]?.DeepClone(); toTell = g.Followers.ToList(); }
