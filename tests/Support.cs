@@ -100,8 +100,7 @@ namespace CopyTradingNT.Tests
 
         protected static Order[] WorkingOrders(Account a)
         {
-            lock (a.Orders)
-                return a.Orders.Where(o => o.OrderState != OrderState.Filled && o.OrderState != OrderState.Cancelled && o.OrderState != OrderState.Rejected).ToArray();
+            return CopyTrade.OrdersOf(a).Where(o => !CopyTrade.IsFinal(o.OrderState)).ToArray();
         }
 
         protected static void Eventually(Func<bool> condition, string what, int ms = 5000)

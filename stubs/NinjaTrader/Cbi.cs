@@ -174,8 +174,7 @@ namespace NinjaTrader.Cbi
                 foreach (Order x in partners) Raise(x, OrderState.Cancelled, null);
             }
             Position p = ApplyFill(o.Instrument, o.IsBuy ? qty : -qty, price);
-            EventHandler<PositionEventArgs> h = PositionUpdate;
-            if (h != null) foreach (EventHandler<PositionEventArgs> d in h.GetInvocationList()) try { d(this, new PositionEventArgs(p)); } catch { }
+            Fire(PositionUpdate, new PositionEventArgs(p));
         }
 
         private Position ApplyFill(Instrument instrument, int delta, double price)
@@ -200,9 +199,13 @@ namespace NinjaTrader.Cbi
         private void Raise(Order o, OrderState state, string comment)
         {
             o.OrderState = state;
-            var args = new OrderEventArgs(o, state, comment, state == OrderState.Rejected ? ErrorCode.OrderRejected : ErrorCode.NoError);
-            EventHandler<OrderEventArgs> h = OrderUpdate;
-            if (h != null) foreach (EventHandler<OrderEventArgs> d in h.GetInvocationList()) try { d(this, args); } catch { }
+            Fire(OrderUpdate, new OrderEventArgs(o, state, comment, state == OrderState.Rejected ? ErrorCode.OrderRejected : ErrorCode.NoError));
+        }
+
+        // Each handler in turn; one that throws doesn't keep the event from the others.
+        private void Fire<T>(EventHandler<T> handlers, T args)
+        {
+            if (handlers != null) foreach (EventHandler<T> d in handlers.GetInvocationList()) try { d(this, args); } catch { }
         }
     }
 
