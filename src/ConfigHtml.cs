@@ -415,7 +415,7 @@ namespace NinjaTrader.NinjaScript.AddOns
   }
   function applyLocalConfig(c){
     c = c || {};
-    $(""localLeader"").value = c.leaderAccountId || """";
+    $(""localLeader"").innerHTML = '<option value="""">(alege sursa)</option>'+optionsHtml(c.leaderAccountId||""""); // o sursa deconectata ramane aleasa
     $(""localAlign"").checked = c.alignOnEnable === true;
     $(""localIntent"").checked = c.copyOnIntent !== false;
     // păstrăm ce era extins (dacă pagina reprimește configul)

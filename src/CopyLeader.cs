@@ -104,8 +104,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         public void Flatten()
         {
-            hub.Send(new Dictionary<string, object> { { "t", "flatten" }, { "ts", Now() } });
-            CopyLog.Write("[lider] flatten difuzat");
+            if (hub.Send(new Dictionary<string, object> { { "t", "flatten" }, { "ts", Now() } }))
+                CopyLog.Write("[lider] flatten difuzat");
+            else CopyLog.Err("[lider] flatten netrimis: hub-ul nu e conectat");
         }
 
         // ---------- internals ----------

@@ -426,9 +426,12 @@ private void OnSourceOrderEvent(OrderEventArgs e)
             {
                 WirePosition wp; ReadLeader().TryGetValue(sym, out wp);
                 int cur = wp != null ? wp.qty : 0;
+                // The fill is measured against the position last seen here: the platform's may
+                // already have the fill taken off.
+                WirePosition kp; leaderPos.TryGetValue(sym, out kp);
                 // Source flat, or this fill covers the whole source position: treat the source as
                 // flat now, without waiting for its position update.
-                if (cur == 0 || o.Filled >= Math.Abs(cur))
+                if (cur == 0 || o.Filled >= Math.Abs(kp != null ? kp.qty : cur))
                     ApplyIntentFlat(o, sym, "SL/TP umplut");
             }
             return;
@@ -481,8 +484,8 @@ private void OnSourceOrderEvent(OrderEventArgs e)
                 {
                     CopyLog.Write("[local] sursa " + source.Name + " ramane plata (" + (string.IsNullOrEmpty(o.Name) ? "market" : o.Name) + "): FLATTEN pe tinte - inchid tot si anulez ordinele active");
                     // The cancelAll flag makes each close plan also cancel every working order on
-                    // the target account.
-                    foreach (var t in targets) t.PlanCloseAll("flatten sursa", true);
+                    // the target account; a paused target is left as it is.
+                    foreach (var t in targets) if (t.paused == null && !t.pausedManual) t.PlanCloseAll("flatten sursa", true);
                 }
             }
         }
@@ -1098,6 +1101,10 @@ internal object Gate { get { return gate; } }
                 }
                 Position leg = LocalPositionFor(sym);
                 int actual = ActualQty(sym);
+                // A fill of ours that the position already shows but whose update has not run yet
+                // leaves the inflight here, since localQty is overwritten below.
+                int seen; localQty.TryGetValue(sym, out seen);
+                if (actual != seen) ConsumeInflight(sym, actual - seen);
                 if (actual == 0) localQty.Remove(sym);
                 else localQty[sym] = actual;
                 // Orders still in flight count as filled. Example: want 3, hold 1 with 2 in flight

@@ -55,7 +55,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				Directory.CreateDirectory(Dir);
 				File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(ToDict()));
 			}
-			catch (Exception) { }
+			catch (Exception e) { CopyLog.Err("config.json nesalvat: " + e.Message); }
 		}
 
 		public static CopySettings FromJson(string json)

@@ -235,6 +235,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		// Aliniaza la pozitie ordinele SL/TP:
 		// - ordin existent in aceeasi directie -> Change (pret/cantitate), altfel Cancel + ordin nou
+		//   (si cand ramane singur dintr-o pereche OCO: anularea celuilalt il ia si pe el)
 		// - pret NaN sau <= 0 -> ordinul corespunzator se anuleaza
 		internal static void ApplyBrackets(Account acc, Position p, double slPrice, double tpPrice)
 		{
@@ -278,7 +279,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private static void UpsertSingle(Account acc, Position p, OrderAction exit, string kind, double price)
 		{
 			Order o = ExitOf(acc, p.Instrument, kind);
-			if (o != null && o.OrderAction == exit)
+			if (o != null && o.OrderAction == exit && string.IsNullOrEmpty(o.Oco))
 			{
 				ChangeExit(acc, o, kind, price, p.Quantity);
 				return;

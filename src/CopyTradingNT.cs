@@ -601,7 +601,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                         // Recording 0 for each symbol keeps the next state from seeing a change
                         // and reordering what flatten has just closed.
                         foreach (var s in target.Keys.ToList()) lastLeaderQty[s] = 0;
-                        target.Clear();
+                        // A new map, not Clear: Status counts the old one without the lock.
+                        target = new Dictionary<string, WirePosition>();
                         appliedBrackets.Clear();
                         lastLeaderBrackets.Clear();
                         CloseAll("lider: flatten");
@@ -724,7 +725,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private void Reconcile(string leaderSym)
         {
-            // While paused on the daily loss limit no corrective orders are sent.
+            // While paused on the daily loss limit no corrective orders are sent; a new day lifts
+            // the pause.
+            if (paused != null && pausedDay != DayKey()) { paused = null; CopyLog.Write("[client] zi noua, pauza ridicata"); }
             if (paused != null) return;
             string fSym = MapSymbol(leaderSym);
             WirePosition np;
@@ -910,7 +913,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 (e.StopPrice != 0 ? e.StopPrice : e.LimitPrice).ToString(CultureInfo.InvariantCulture) + " : " + reason);
                     // A rejected order clears the applied brackets for that instrument so the next
                     // position update sends them again.
-                    appliedBrackets.Remove(oInstr.ToUpperInvariant());
+                    lock (gate) appliedBrackets.Remove(oInstr.ToUpperInvariant());
                 }
             }
             catch { /* best-effort */ }
@@ -934,6 +937,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (pnl <= -cfg.dailyLossLimit)
             {
                 paused = "pauza: pierdere zilnica " + pnl.ToString("0.##") + " <= -" + cfg.dailyLossLimit;
+                pausedDay = DayKey();
                 CopyLog.Err("[client] " + paused + "; inchid pozitiile copiate");
                 CloseAll("limita de pierdere");
             }

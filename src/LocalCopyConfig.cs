@@ -202,7 +202,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (File.Exists(FilePath))
                     return FromDict(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(FilePath)) as IDictionary<string, object>);
             }
-            catch { }
+            catch (Exception e)
+            {
+                // the unreadable file is kept aside, so the next save does not erase it
+                try { File.Copy(FilePath, FilePath + ".bad", true); } catch { }
+                CopyLog.Err("local-config.json necitit (" + e.Message + "), pastrat ca local-config.json.bad; pornesc cu setarile implicite");
+            }
             return new LocalCopySettings();
         }
 
@@ -213,7 +218,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Directory.CreateDirectory(CopySettings.Dir);
                 File.WriteAllText(FilePath, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(ToDict()));
             }
-            catch { }
+            catch (Exception e) { CopyLog.Err("local-config.json nesalvat: " + e.Message); }
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript.AddOns;
@@ -69,6 +70,9 @@ namespace CopyTradingNT.Tests
                 Thread.Sleep(2500);
                 Assert.Equal(1, hub.Count("leader G1: connected"));
                 Assert.Equal(false, Status("connected"));
+                CopyEngine.Flatten();
+                Assert.True(Logged("[lider] flatten netrimis"));
+                Assert.False(Logged("[lider] flatten difuzat"));
 
                 StartHub(hub, "leader", "", "right", acc);
                 Assert.Equal(false, Status("running"));
@@ -119,7 +123,7 @@ namespace CopyTradingNT.Tests
         }
 
         [Fact]
-        public void FollowerDailyLossLimitPausesCopyingAndCloses()
+        public void FollowerDailyLossLimitPausesCopyingAndClosesUntilTheNextDay()
         {
             using (var hub = new HubProcess("LOSS-1=k"))
             using (var leader = new HubPeer(hub.Url + "/ws?group=LOSS-1&role=leader&key=k"))
@@ -139,6 +143,11 @@ namespace CopyTradingNT.Tests
                 Eventually(() => Qty(f, "CL") == 0, "positions closed");
                 leader.Send("{'t':'state','positions':[{'symbol':'CL','qty':3,'contract':'CL 09-27'}],'ts':4}");
                 Stays(() => Qty(f, "CL") == 0, "no copying while paused");
+
+                object engine = typeof(CopyEngine).GetField("follower", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                engine.GetType().GetField("pausedDay", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, "2000-1-1");
+                leader.Send("{'t':'state','positions':[{'symbol':'CL','qty':4,'contract':'CL 09-27'}],'ts':5}");
+                Eventually(() => Logged("[client] buy 2 CL (tinta 2, lider 4)"), "a new day lifts the pause");
             }
         }
 

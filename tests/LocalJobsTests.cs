@@ -64,6 +64,12 @@ namespace CopyTradingNT.Tests
             Assert.DoesNotContain(t2.Name, PausedTargets().Keys);
             Market(src, OrderAction.Buy, 1, es);
             Eventually(() => Qty(t1, "ES") == 2 && Qty(t2, "ES") == 1, "resumed target follows the change from 0");
+
+            CopyEngine.PauseTarget(t2.Name, true);
+            Working(t2, OrderAction.Buy, OrderType.Limit, 1, es, 5000, "", "manual");
+            Market(src, OrderAction.Sell, 2, es);
+            Eventually(() => Qty(t1, "ES") == 0, "the source's flat closes the running target");
+            Stays(() => Qty(t2, "ES") == 1 && WorkingOrders(t2).Length == 1, "nor closes nor cancels anything on the paused one");
         }
 
         [Fact]
@@ -157,6 +163,26 @@ namespace CopyTradingNT.Tests
             ym.SetLastPrice(96.5);
             Eventually(() => Qty(src, "YM") == 0 && Qty(t1, "YM") == 0 && Qty(t2, "YM") == 0, "the stop closes all");
             Eventually(() => WorkingOrders(t1).Length == 0 && WorkingOrders(t2).Length == 0 && WorkingOrders(src).Length == 0, "nothing left working");
+        }
+
+        [Fact]
+        public void RemovingOneSourceExitKeepsTheOtherOnTheTarget()
+        {
+            Account src = NewAccount("Sim"), t = NewAccount("T");
+            Instrument ym = Future("YM 06-27", 100);
+            StartLocal(src, "", Target(t));
+            Market(src, OrderAction.Buy, 1, ym);
+            Eventually(() => Qty(t, "YM") == 1, "copied");
+            Working(src, OrderAction.Sell, OrderType.StopMarket, 1, ym, 95, "", "Stop loss");
+            Order tp = Working(src, OrderAction.Sell, OrderType.Limit, 1, ym, 110, "", "Profit target");
+            Eventually(() => WorkingOrders(t).Length == 2, "pair placed");
+
+            // The platform's events wait a little after the source's cancel, so the engine acts
+            // on the target while its pair is still working.
+            src.OrderUpdate += (s, e) => { if (e.Order == tp && e.OrderState == OrderState.Cancelled) System.Threading.Thread.Sleep(300); };
+            src.Cancel(new[] { tp });
+            Eventually(() => WorkingOrders(t).Length == 1, "the target's take-profit goes");
+            Stays(() => WorkingOrders(t).Length == 1 && WorkingOrders(t)[0].OrderType == OrderType.StopMarket && WorkingOrders(t)[0].StopPrice == 95, "its stop stays");
         }
 
         [Fact]

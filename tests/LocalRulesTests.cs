@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript.AddOns;
@@ -84,6 +85,25 @@ namespace CopyTradingNT.Tests
             Eventually(() => Logged("a revenit"), "back", 6000);
             Market(src, OrderAction.Sell, 1, hg);
             Eventually(() => Qty(t, "HG") == 0, "copying again");
+        }
+
+        [Fact]
+        public void APassBetweenOurFillAndItsPositionUpdateCountsTheFillOnce()
+        {
+            Account src = NewAccount("Sim"), t = NewAccount("T");
+            Instrument zb = Future("ZB 03-27", 120);
+            StartLocal(src, "", Target(t));
+            Market(src, OrderAction.Buy, 1, zb);
+            Eventually(() => Qty(t, "ZB") == 1, "copied");
+
+            var local = (CopyLocal)typeof(CopyEngine).GetField("local", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            lock (local.Gate)   // the target's position update waits here, as behind a running pass
+            {
+                Assert.True(CopyEngine.AdjustTarget(t.Name, "ZB", 1));
+                Eventually(() => Qty(t, "ZB") == 2, "our +1 filled");
+                typeof(CopyLocal).GetMethod("OnSettle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(local, null);
+            }
+            Stays(() => Qty(t, "ZB") == 2, "the fill is not counted twice", 1500);
         }
 
         [Fact]

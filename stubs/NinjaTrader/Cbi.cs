@@ -6,8 +6,9 @@
 // instrument's last price with SetLastPrice and can set an account's Connection.Status. Submit,
 // Cancel and Change only queue the work: the order and position events are raised in order on the
 // stand-in's one event thread, never inside the caller's call. A market order fills at the last
-// price; a stop or limit order stays Working until a later SetLastPrice crosses it, then fills
-// and cancels its OCO partner. P&L counts one point as one dollar per contract.
+// price; a stop or limit order stays Working until a later SetLastPrice crosses it, then fills.
+// An order of an OCO group that fills or is cancelled cancels the others of its group. P&L
+// counts one point as one dollar per contract.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -93,7 +94,7 @@ namespace NinjaTrader.Cbi
         public void Cancel(IEnumerable<Order> orders)
         {
             foreach (Order o in orders.Where(x => x != null).ToList())
-                EventThread.Post(() => { if (!o.IsFinal) Raise(o, OrderState.Cancelled, null); });
+                EventThread.Post(() => { if (!o.IsFinal) { Raise(o, OrderState.Cancelled, null); CancelOco(o); } });
         }
 
         public void Change(IEnumerable<Order> orders)
@@ -167,14 +168,17 @@ namespace NinjaTrader.Cbi
             int qty = o.Quantity - o.Filled;
             o.Filled = o.Quantity;
             Raise(o, OrderState.Filled, null);
-            if (!string.IsNullOrEmpty(o.Oco))
-            {
-                Order[] partners;
-                lock (Orders) partners = Orders.Where(x => x != o && x.Oco == o.Oco && !x.IsFinal).ToArray();
-                foreach (Order x in partners) Raise(x, OrderState.Cancelled, null);
-            }
+            CancelOco(o);
             Position p = ApplyFill(o.Instrument, o.IsBuy ? qty : -qty, price);
             Fire(PositionUpdate, new PositionEventArgs(p));
+        }
+
+        private void CancelOco(Order o)
+        {
+            if (string.IsNullOrEmpty(o.Oco)) return;
+            Order[] partners;
+            lock (Orders) partners = Orders.Where(x => x != o && x.Oco == o.Oco && !x.IsFinal).ToArray();
+            foreach (Order x in partners) Raise(x, OrderState.Cancelled, null);
         }
 
         private Position ApplyFill(Instrument instrument, int delta, double price)
