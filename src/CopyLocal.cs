@@ -426,8 +426,8 @@ private void OnSourceOrderEvent(OrderEventArgs e)
             {
                 WirePosition wp; ReadLeader().TryGetValue(sym, out wp);
                 int cur = wp != null ? wp.qty : 0;
-                // The fill is measured against the position last seen here: the platform's may
-                // already have the fill taken off.
+                // The fill is compared with the source position last seen here: the platform's
+                // current one may already have the fill taken off.
                 WirePosition kp; leaderPos.TryGetValue(sym, out kp);
                 // Source flat, or this fill covers the whole source position: treat the source as
                 // flat now, without waiting for its position update.

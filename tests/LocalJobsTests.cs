@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript.AddOns;
 using Xunit;
@@ -69,7 +70,7 @@ namespace CopyTradingNT.Tests
             Working(t2, OrderAction.Buy, OrderType.Limit, 1, es, 5000, "", "manual");
             Market(src, OrderAction.Sell, 2, es);
             Eventually(() => Qty(t1, "ES") == 0, "the source's flat closes the running target");
-            Stays(() => Qty(t2, "ES") == 1 && WorkingOrders(t2).Length == 1, "nor closes nor cancels anything on the paused one");
+            Stays(() => Qty(t2, "ES") == 1 && WorkingOrders(t2).Length == 1, "nothing is closed or cancelled on the paused one");
         }
 
         [Fact]
@@ -179,7 +180,7 @@ namespace CopyTradingNT.Tests
 
             // The platform's events wait a little after the source's cancel, so the engine acts
             // on the target while its pair is still working.
-            src.OrderUpdate += (s, e) => { if (e.Order == tp && e.OrderState == OrderState.Cancelled) System.Threading.Thread.Sleep(300); };
+            src.OrderUpdate += (s, e) => { if (e.Order == tp && e.OrderState == OrderState.Cancelled) Thread.Sleep(300); };
             src.Cancel(new[] { tp });
             Eventually(() => WorkingOrders(t).Length == 1, "the target's take-profit goes");
             Stays(() => WorkingOrders(t).Length == 1 && WorkingOrders(t)[0].OrderType == OrderType.StopMarket && WorkingOrders(t)[0].StopPrice == 95, "its stop stays");
