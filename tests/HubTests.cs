@@ -157,6 +157,7 @@ namespace CopyTradingNT.Tests
             using (var hub = new HubProcess("STOP-1=k"))
             using (var leader = new HubPeer(hub.Url + "/ws?group=STOP-1&role=leader&key=k"))
             {
+                Eventually(() => leader.Got("welcome").Count == 1, "leader in");
                 Account f = NewAccount("Follower");
                 StartHub(hub, "follower", "STOP-1", "", f);
                 Eventually(() => leader.Got("followers").Any(m => Equals(m["count"], 1)), "follower joined");
