@@ -136,16 +136,16 @@ internal void RequestEmit() { emitPending = true; }
 private void FlushEmit() { if (emitPending) { emitPending = false; Emit(); } }
 
 // copier state for the UI. Paused per target is the manual switch OR the automatic reason.
-public System.Collections.Generic.Dictionary<string, object> Status()
+public Dictionary<string, object> Status()
 {
     lock (gate)
     {
-        var p = new System.Collections.Generic.Dictionary<string, object>();
+        var p = new Dictionary<string, object>();
         // A target shows as paused for either reason. The automatic reason text wins over the
         // generic switch label.
         foreach (var t in targets) if (t.paused != null || t.pausedManual)
                 p[t.cfg.accountId] = t.paused ?? "pauza (switch)";
-        return new System.Collections.Generic.Dictionary<string, object>
+        return new Dictionary<string, object>
         { { "t", "localStatus" }, { "running", running },
           { "leader", source != null ? source.Name : cfg != null ? cfg.leaderAccountId : "" },
           { "targets", targets.Count }, { "paused", p }, { "detail", detail },
@@ -555,7 +555,7 @@ private void ReconcileAll()
 private void Schedule()
 {
     // A one-shot timer re-armed on every event, so it fires 30 ms after the last event of a burst.
-    lock (gate) { if (!running) return; if (coalesce == null) coalesce = new Timer(delegate { OnCoalesced(); }, null, Timeout.Infinite, Timeout.Infinite); try { coalesce.Change(COALESCE_MS, Timeout.Infinite); } catch { } return; }
+    lock (gate) { if (!running) return; if (coalesce == null) coalesce = new Timer(delegate { OnCoalesced(); }, null, Timeout.Infinite, Timeout.Infinite); try { coalesce.Change(COALESCE_MS, Timeout.Infinite); } catch { } }
 }
 
 private void OnCoalesced()
@@ -783,7 +783,7 @@ private void FlushPlans()
     lock (gate) { if (plans.Count == 0) return; batch = plans.ToArray(); plans.Clear(); }
     // Each plan runs on its own pool thread, so different plans have no order guarantee between
     // them.
-    foreach (var p in batch) { var plan = p; System.Threading.ThreadPool.QueueUserWorkItem(delegate { ExecutePlan(plan); }); }
+    foreach (var p in batch) ThreadPool.QueueUserWorkItem(delegate { ExecutePlan(p); });
 }
 private void ExecutePlan(OrderPlan p)
 {
@@ -1149,8 +1149,7 @@ internal object Gate { get { return gate; } }
                         // The close is recorded in flight first, so passes run before the fill do
                         // not close it again.
                         AddInflight(sym, -actual);
-                        var capC = owner; var planC = new OrderPlan { target = this, fSym = sym, closePos = leg, log = "[local] " + account.Name + " inchid " + sym + " (sursa flat)" };
-                        capC.Enqueue(planC);
+                        owner.Enqueue(new OrderPlan { target = this, fSym = sym, closePos = leg, log = "[local] " + account.Name + " inchid " + sym + " (sursa flat)" });
                         return;
                     }
                 }
@@ -1166,11 +1165,10 @@ internal object Gate { get { return gate; } }
                     return;
                 action = dv > 0 ? OrderAction.Buy : OrderAction.Sell;
                 AddInflight(sym, dv);
-                var cap = owner; var plan = new OrderPlan { target = this, fSym = sym, instrument = inst,
+                owner.Enqueue(new OrderPlan { target = this, fSym = sym, instrument = inst,
                     action = action,
                     qty = Math.Abs(dv),
-                    log = "[local] " + account.Name + " " + (dv > 0 ? "buy " : "sell ") + Math.Abs(dv) + " " + sym + " (tinta " + want + ", sursa " + leaderQty + ", avem " + actual + ")" };
-                cap.Enqueue(plan);
+                    log = "[local] " + account.Name + " " + (dv > 0 ? "buy " : "sell ") + Math.Abs(dv) + " " + sym + " (tinta " + want + ", sursa " + leaderQty + ", avem " + actual + ")" });
             }
 
             // SL/TP mirror: the source's levels (swapped when inverted) on the target position,
@@ -1207,8 +1205,7 @@ internal object Gate { get { return gate; } }
                     // does not close twice.
                     if (HasInflight(sym)) continue;   // an order is already on its way for this symbol
                     expected[sym] = 0; AddInflight(sym, -q);
-                    var cap = owner; var plan = new OrderPlan { target = this, fSym = sym, closePos = p, cancelAll = cancelAllOrders, log = "[local] " + account.Name + " inchis " + sym + " (" + why + ")" };
-                    cap.Enqueue(plan);
+                    owner.Enqueue(new OrderPlan { target = this, fSym = sym, closePos = p, cancelAll = cancelAllOrders, log = "[local] " + account.Name + " inchis " + sym + " (" + why + ")" });
                 }
             }
 
