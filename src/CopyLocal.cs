@@ -1091,12 +1091,12 @@ internal object Gate { get { return gate; } }
                 string sym = cfg.MapSymbol(leaderSym);
                 int leaderQty = lp != null ? lp.qty : 0;
                 int want = ExpectedFor(sym, leaderQty);
-                long rem;
-                if (cooldownUntil.TryGetValue(sym, out rem))
+                long until;
+                if (cooldownUntil.TryGetValue(sym, out until))
                 {
                     // While a symbol is on cooldown nothing is sent for it. The entry is removed
                     // once the cooldown ends.
-                    if (rem > NowMs()) return;     // pause on the symbol after repeated rejects
+                    if (until > NowMs()) return;     // pause on the symbol after repeated rejects
                     cooldownUntil.Remove(sym);
                 }
                 Position leg = LocalPositionFor(sym);
@@ -1251,11 +1251,11 @@ internal object Gate { get { return gate; } }
                         if (observedExternal > 0)
                         {
                             string sm = cfg.LeaderSymbolFor(sym);
-                            WirePosition lq;
-                            owner.LeaderPos.TryGetValue(sm, out lq);
+                            WirePosition lp;
+                            owner.LeaderPos.TryGetValue(sm, out lp);
                             // The offset is kept only while the source holds a position on a
                             // copied symbol. With the source flat, expected stays 0.
-                            if (lq != null && lq.qty != 0 && owner.Managed.Contains(sm) && !owner.Ignored.Contains(sm))
+                            if (lp != null && lp.qty != 0 && owner.Managed.Contains(sm) && !owner.Ignored.Contains(sm))
                             {
                                 expected[sym] = newQty;
                                 if (owner.ExitFilledWithin(sm, 3000))
@@ -1267,8 +1267,8 @@ internal object Gate { get { return gate; } }
                         if (cfg.copyBrackets && newQty != 0)
                         {
                             string sm = cfg.LeaderSymbolFor(sym);
-                            WirePosition lq; owner.LeaderPos.TryGetValue(sm, out lq);
-                            if (lq != null && owner.Managed.Contains(sm) && !owner.Ignored.Contains(sm)) ApplyBracketsFor(sm, lq);
+                            WirePosition lp; owner.LeaderPos.TryGetValue(sm, out lp);
+                            if (lp != null && owner.Managed.Contains(sm) && !owner.Ignored.Contains(sm)) ApplyBracketsFor(sm, lp);
                         }
                         CheckDailyLoss();
 
@@ -1299,7 +1299,7 @@ internal object Gate { get { return gate; } }
                     if (e.Order == null) return;
                     string kind = CopyTrade.KindOf(e.Order);
                     if (kind == null) return;
-                    string isName = kind == "entry" ? "intrare" : kind == "close" ? "inchidere" : kind;
+                    string kindName = kind == "entry" ? "intrare" : kind == "close" ? "inchidere" : kind;
                     string sym = e.Order.Instrument != null ? e.Order.Instrument.MasterInstrument.Name.ToUpperInvariant() : "";
                     if (string.IsNullOrEmpty(sym)) return;
                     if ((kind == "SL" || kind == "TP") && (e.OrderState == OrderState.Filled || e.OrderState == OrderState.PartFilled))
@@ -1316,7 +1316,7 @@ internal object Gate { get { return gate; } }
                     lock (owner.Gate)
                     {
                         string why = !string.IsNullOrEmpty(e.Comment) ? e.Comment : e.Error.ToString();
-                        CopyLog.Err("[local] " + account.Name + " RESPINS " + isName + " " + sym + " : " + why);
+                        CopyLog.Err("[local] " + account.Name + " RESPINS " + kindName + " " + sym + " : " + why);
                         appliedBrackets.Remove(sym);
                         ClearInflight(sym);
                         int n; rejects.TryGetValue(sym, out n); n++; rejects[sym] = n;
@@ -1378,8 +1378,8 @@ internal object Gate { get { return gate; } }
                 // An unmapped symbol keeps the source contract name unchanged.
                 if (mapped == sym.ToUpperInvariant()) return contract;
                 string c = contract.ToUpperInvariant();
-                string suffix = sym.ToUpperInvariant() + " ";
-                if (!c.StartsWith(suffix)) return null;
+                string prefix = sym.ToUpperInvariant() + " ";
+                if (!c.StartsWith(prefix)) return null;
                 // The root is replaced and the expiry part kept. For example, root "A" mapped to
                 // "B" turns "A 06-25" into "B 06-25". A name that does not start with the source
                 // root and a space gives null.

@@ -310,9 +310,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 				if (exits.Length == 0) return;
 				Position p = PositionFor(acc, instrument);
 				if (p == null || p.Quantity == 0 || p.MarketPosition == MarketPosition.Flat) { acc.Cancel(exits); return; }
-				Order[] out1 = exits.Where(o => o.Quantity != p.Quantity && o.Filled == 0).ToArray();
-				foreach (Order o in out1) o.QuantityChanged = p.Quantity;
-				if (out1.Length > 0) acc.Change(out1);
+				Order[] resized = exits.Where(o => o.Quantity != p.Quantity && o.Filled == 0).ToArray();
+				foreach (Order o in resized) o.QuantityChanged = p.Quantity;
+				if (resized.Length > 0) acc.Change(resized);
 			}
 			catch (Exception ex) { CopyLog.Err("SyncExits: " + ex.Message); }
 		}

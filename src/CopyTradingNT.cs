@@ -979,14 +979,14 @@ namespace NinjaTrader.NinjaScript.AddOns
         private string MapContract(string sym, string contract)
         {
             if (string.IsNullOrEmpty(contract)) return null;
-            string leader = MapSymbol(sym);
+            string mapped = MapSymbol(sym);
             // Without a mapping the contract passes through unchanged. With one, only the base is
             // swapped and the expiry suffix kept; a contract not starting with the leader base
             // plus a space yields null and the symbol is resolved by name instead.
-            if (leader == sym.ToUpperInvariant()) return contract;
+            if (mapped == sym.ToUpperInvariant()) return contract;
             string up = contract.ToUpperInvariant();
             string prefix = sym.ToUpperInvariant() + " ";
-            return up.StartsWith(prefix) ? leader + contract.Substring(sym.Length) : null;
+            return up.StartsWith(prefix) ? mapped + contract.Substring(sym.Length) : null;
         }
 
         // ----------- helpers -----------
