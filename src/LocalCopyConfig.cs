@@ -7,7 +7,7 @@ using System.IO;
 namespace NinjaTrader.NinjaScript.AddOns
 {
     // Shared helpers for parsing the flat string-keyed JSON config.
-    internal static class Jx
+    internal static class ConfigJson
     {
         public static string S(IDictionary<string, object> d, string k, string def) {
             object v;
@@ -56,21 +56,21 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             var t = new LocalTarget();
             if (d == null) return t;
-            t.accountId = Jx.S(d, "accountId", "");
-            t.enabled = Jx.B(d, "enabled", true);
+            t.accountId = ConfigJson.S(d, "accountId", "");
+            t.enabled = ConfigJson.B(d, "enabled", true);
             // Unknown sizing or rounding values fall back to "multiplier" and "round", so the
             // string fields only ever hold the listed values.
-            t.sizing = Jx.S(d, "sizing", "multiplier") == "fixed" ? "fixed" : "multiplier";
-            t.multiplier = Jx.Clamp(Jx.Dn(d, "multiplier", 1), 0.01, 1000);
-            t.fixedQty = (int)Jx.Clamp(Jx.In(d, "fixedQty", 1), 1, 10000);
-            var r = Jx.S(d, "rounding", "round");
+            t.sizing = ConfigJson.S(d, "sizing", "multiplier") == "fixed" ? "fixed" : "multiplier";
+            t.multiplier = ConfigJson.Clamp(ConfigJson.Dn(d, "multiplier", 1), 0.01, 1000);
+            t.fixedQty = (int)ConfigJson.Clamp(ConfigJson.In(d, "fixedQty", 1), 1, 10000);
+            var r = ConfigJson.S(d, "rounding", "round");
             t.rounding = (r == "floor" || r == "ceil") ? r : "round";
-            t.maxQty = (int)Jx.Clamp(Jx.In(d, "maxQty", 0), 0, 100000);
-            t.dailyLossLimit = Jx.Clamp(Jx.Dn(d, "dailyLossLimit", 0), 0, 1000000000);
+            t.maxQty = (int)ConfigJson.Clamp(ConfigJson.In(d, "maxQty", 0), 0, 100000);
+            t.dailyLossLimit = ConfigJson.Clamp(ConfigJson.Dn(d, "dailyLossLimit", 0), 0, 1000000000);
             // Upper-cased on load so lookups in Map and MapSymbol compare case-insensitively.
-            t.symbolMap = Jx.S(d, "symbolMap", "").ToUpperInvariant();
-            t.copyBrackets = Jx.B(d, "copyBrackets", true);
-            t.invert = Jx.B(d, "invert", false);
+            t.symbolMap = ConfigJson.S(d, "symbolMap", "").ToUpperInvariant();
+            t.copyBrackets = ConfigJson.B(d, "copyBrackets", true);
+            t.invert = ConfigJson.B(d, "invert", false);
             return t;
         }
 
@@ -158,10 +158,10 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             var s = new LocalCopySettings();
             if (d == null) return s;
-            s.enabled = Jx.B(d, "enabled", false);
-            s.leaderAccountId = Jx.S(d, "leaderAccountId", "");
-            s.alignOnEnable = Jx.B(d, "alignOnEnable", false);
-            s.copyOnIntent = Jx.B(d, "copyOnIntent", true);
+            s.enabled = ConfigJson.B(d, "enabled", false);
+            s.leaderAccountId = ConfigJson.S(d, "leaderAccountId", "");
+            s.alignOnEnable = ConfigJson.B(d, "alignOnEnable", false);
+            s.copyOnIntent = ConfigJson.B(d, "copyOnIntent", true);
             object tObj;
             if (d.TryGetValue("targets", out tObj) && tObj is IEnumerable)
             {
