@@ -145,7 +145,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             List<object> syms;
             // Sorted with the set copied under the lock, giving a stable order and no enumeration
             // while event threads add symbols.
-            lock (symLock) syms = symbolSet.Select(s => (object)s).OrderBy(s => Convert.ToString(s)).ToList();
+            lock (symLock) syms = symbolSet.OrderBy(s => s).Cast<object>().ToList();
             hub.Send(new Dictionary<string, object> { { "t", "symbols" }, { "symbols", syms } });
         }
 

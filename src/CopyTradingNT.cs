@@ -902,8 +902,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 if (e.Order == null) return;
                 string nm = e.Order.Name ?? "";
-                var oc = e.Order;
-                if (!CopyTrade.IsOurs(oc)) return;
+                if (!CopyTrade.IsOurs(e.Order)) return;
 
                 if (e.OrderState == NinjaTrader.Cbi.OrderState.Rejected)
                 {

@@ -75,11 +75,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 dashTimer.Tick += (s, a) => { PushDashboard(); };
                 dashTimer.Start();
 
-                string html = PAGE;
                 // The page is base64-encoded into a data URI, so characters such as '#', '%' or
                 // quotes in the HTML cannot cut the URI short. The message listener above is
                 // attached before navigation, so the page's first "ready" message is not lost.
-                webView.CoreWebView2.Navigate("data:text/html;charset=utf-8;base64," + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(html)));
+                webView.CoreWebView2.Navigate("data:text/html;charset=utf-8;base64," + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(PAGE)));
             }
             catch (Exception ex)
             {
@@ -313,10 +312,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             var list = new List<object>();
             try
             {
-                LocalCopySettings L = CopyEngine.LocalSettings;
+                LocalCopySettings localSettings = CopyEngine.LocalSettings;
                 // Names of the configured local targets. Only these accounts get role "tinta" and
                 // the per-symbol adjust rows.
-                var targetNames = new HashSet<string>(System.Linq.Enumerable.Select(L.targets, t => t.accountId));
+                var targetNames = new HashSet<string>(localSettings.targets.Select(t => t.accountId));
                 // referinta: pozitiile sursei (+ simbolurile cu ordine active), pentru coloana „pozitii" a tintelor:
                 // cifra pozitiilor TALE fata de cea a sursei, scalata ca multiplicatorul acelei tinte.
                 var srcAgg = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -326,7 +325,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // orders are added with 0, so a target can still see that symbol and bring it
                     // to zero. For example, source positions of MNQ +3 and MNQ +2 give MNQ 5; a
                     // working MES order with no position gives MES 0.
-                    Account srcAcc = CopyTrade.FindAccount(L.leaderAccountId);
+                    Account srcAcc = CopyTrade.FindAccount(localSettings.leaderAccountId);
                     if (srcAcc != null)
                     {
                         foreach (WirePosition p in CopyTrade.ReadPositions(srcAcc))
@@ -357,13 +356,13 @@ namespace NinjaTrader.NinjaScript.AddOns
                     catch { }
                     // The page checks for the exact strings "sursa" and "tinta", so these must
                     // stay in step with the script.
-                    string role = acc.Name == L.leaderAccountId ? "sursa" : (targetNames.Contains(acc.Name) ? "tinta" : "");
+                    string role = acc.Name == localSettings.leaderAccountId ? "sursa" : (targetNames.Contains(acc.Name) ? "tinta" : "");
                     var adjust = new List<object>(); // doar ținte: cifra TA vs. POZITIILE AȘTEPTATE (×multiplicator) PE SYMBOL
                     // + simboluri sursă fără poziție (ca să-l poți aduce „la zero" cu −1/+1)
                     bool paused = false; string pReason = null;
                     if (role == "tinta")
                     {
-                        LocalTarget lt = System.Linq.Enumerable.FirstOrDefault(L.targets, t => t.accountId == acc.Name);
+                        LocalTarget lt = localSettings.targets.FirstOrDefault(t => t.accountId == acc.Name);
                         // "paused" means the target is switched off in the settings. pReason is a
                         // separate reason reported by the engine's local status, which the page
                         // shows as an automatic pause.
