@@ -46,7 +46,7 @@ namespace NinjaTrader.NinjaScript.AddOns
     /// <summary>
     /// Reconnecting WebSocket client for the hub, shared by the Leader and the Follower.
     /// Connects to `url`, and while connected calls OnOpen, dispatches every inbound text message
-    /// to OnMessage (already parsed JSON-ish object: net.web.script.serialization dictionaries), and
+    /// to OnMessage (already parsed JSON object: System.Web.Script.Serialization dictionaries), and
     /// on close/error calls OnClosed(detail) and reconnects with backoff. Send() sends an outbound JSON.
     /// Never throws into callers.
     /// </summary>
