@@ -1275,8 +1275,8 @@ internal object Gate { get { return gate; } }
                         string sm2 = cfg.LeaderSymbolFor(sym);
                         if (!owner.SourceOffline && owner.Managed.Contains(sm2) && !owner.Ignored.Contains(sm2))
                         {
-                            WirePosition lpu; owner.LeaderPos.TryGetValue(sm2, out lpu);
-                            Reconcile(sm2, lpu);
+                            WirePosition lp; owner.LeaderPos.TryGetValue(sm2, out lp);
+                            Reconcile(sm2, lp);
                         }
                     }
                     owner.RequestEmit();
